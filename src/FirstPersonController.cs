@@ -357,7 +357,7 @@ namespace BetterFirstPerson
 
             FirstPersonSession session = Session;
 
-            if (session == null || Settings.BodyRotation.Value != BodyTurning.Always
+            if (session == null || Settings.BodyRotation.Value != BodyTurning.FollowCamera
                 || !session.OwnsStateMachine(self.outer))
             {
                 return;
@@ -396,7 +396,7 @@ namespace BetterFirstPerson
         {
             // Steering older than two fixed steps counts as stopped, for example while a state
             // skips HandleMovements.
-            if (Settings.BodyRotation.Value != BodyTurning.Always || Time.fixedTime - lastSteerTime > Time.fixedDeltaTime * 2f)
+            if (Settings.BodyRotation.Value != BodyTurning.FollowCamera || Time.fixedTime - lastSteerTime > Time.fixedDeltaTime * 2f)
             {
                 return false;
             }
