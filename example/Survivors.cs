@@ -14,8 +14,8 @@ namespace Example
 
         public static readonly SampleSurvivor[] All =
         {
-            new SampleSurvivor { BodyName = "CommandoBody", Token = "COMMANDO_BODY_NAME", EnglishName = "Commando", GunSize = new Vector3(0.25f, 0.25f, 0.7f) },
-            new SampleSurvivor { BodyName = "RailgunnerBody", Token = "RAILGUNNER_BODY_NAME", EnglishName = "<color=#E5C962>Railgunner</color>", GunSize = new Vector3(0.3f, 0.3f, 0.9f) },
+            new SampleSurvivor { BodyName = "CommandoBody", Token = "COMMANDO_BODY_NAME", EnglishName = "Commando", GunSize = new Vector3(0.3f, 0.25f, 0.7f) },
+            new SampleSurvivor { BodyName = "RailgunnerBody", Token = "RAILGUNNER_BODY_NAME", EnglishName = "<color=#E5C962>Railgunner</color>", GunSize = new Vector3(0.35f, 0.3f, 0.9f) },
         };
 
         public static readonly Shader Standard = new Shader("Standard", true, "_Color", "_Fade", "_FadeOn");
@@ -89,9 +89,9 @@ namespace Example
             Node("eye.r", head, 0.04f, 0.1f, 0.1f);
             Node("eye.l_end", head, -0.04f, 0.1f, 0.11f);
 
-            Transform handL = Node("hand.l", Node("lower_arm.l", Node("upper_arm.l", chest, -0.2f, 0.05f, 0f), 0.05f, -0.1f, 0.2f), 0.05f, -0.05f, 0.15f);
-            Transform handR = Node("hand.r", Node("lower_arm.r", Node("upper_arm.r", chest, 0.2f, 0.05f, 0f), -0.05f, -0.1f, 0.2f), -0.05f, -0.05f, 0.15f);
-            Transform gun = Node("gun", chest, 0f, -0.1f, 0.35f);
+            Transform handL = Node("hand.l", Node("lower_arm.l", Node("upper_arm.l", chest, -0.2f, 0.05f, 0f), 0.05f, 0f, 0.2f), 0.05f, -0.05f, 0.15f);
+            Transform handR = Node("hand.r", Node("lower_arm.r", Node("upper_arm.r", chest, 0.2f, 0.05f, 0f), -0.05f, 0f, 0.2f), -0.05f, -0.05f, 0.15f);
+            Transform gun = Node("gun", chest, 0f, 0f, 0.1f);
             Transform muzzle = Node("Muzzle", gun, 0f, 0.05f, GunSize.z);
 
             Transform mainBox = Node("MainHurtbox", model, 0f, 0.9f, 0f);

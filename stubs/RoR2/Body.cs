@@ -114,7 +114,7 @@ namespace RoR2
             if (!body || !rig || !body.inputBank) return;
             body.inputBank.aimDirection = Quaternion.Euler(rig.pitch, rig.yaw, 0f) * Vector3.forward;
             body.inputBank.moveVector = moveHeld ? Quaternion.Euler(0f, rig.yaw, 0f) * Vector3.forward : Vector3.zero;
-            body.isSprinting = sprintHeld && moveHeld;
+            body.isSprinting = sprintHeld;
         }
     }
 
