@@ -153,7 +153,8 @@ namespace Example
 
             Player.Update();
 
-            if (Body)
+            bool modelled = Body && Model;
+            if (modelled)
             {
                 Model.GetComponent<Animator>().Update(FrameTime);
                 // Running bobs the head up and down.
@@ -163,7 +164,7 @@ namespace Example
             }
 
             Rig.UpdateCamera();
-            if (Body) CharacterModel.LateUpdate();
+            if (modelled) CharacterModel.LateUpdate();
             Camera.onPreCull?.Invoke(Camera);
 
             Input.Down.Clear();

@@ -38,6 +38,12 @@ namespace Tests
             CustomEmotesAPI.localMapper.currentClipName = "none";
             host.StartRun(body);
             host.Frame();
+            // Remember First Person carries the last run's first person over; the key leaves it.
+            if (FirstPersonController.Session != null)
+            {
+                host.PressKey(KeyCode.O);
+                host.Frame();
+            }
             return host;
         }
 
