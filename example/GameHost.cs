@@ -86,12 +86,10 @@ namespace Example
 
             Rig = new GameObject("CameraRig").AddComponent<CameraRigController>();
             Camera = SampleSurvivor.Node("Scene Camera", Rig.transform, 0f, 0f, 0f).gameObject.AddComponent<Camera>();
-            Camera.cullingMask = ~(1 << LayerIndex.noDraw.intVal) | (1 << LayerIndex.noDraw.intVal);
             Rig.sceneCam = Camera;
             NetworkUser networkUser = new GameObject("NetworkUser").AddComponent<NetworkUser>();
             networkUser.localUser = LocalUser;
             networkUser.cameraRigController = Rig;
-            LocalUser.currentNetworkUser = networkUser;
 
             GameObject master = new GameObject("PlayerMaster");
             Master = master.AddComponent<CharacterMaster>();

@@ -151,8 +151,6 @@ namespace BepInEx.Configuration
             value = Clamp(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         /// <summary>Kept within the acceptable values; a change is saved to the file.</summary>
         public T Value
         {
@@ -163,7 +161,6 @@ namespace BepInEx.Configuration
                 if (Equals(clamped, this.value)) return;
                 this.value = clamped;
                 ConfigFile.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -102,37 +102,14 @@ namespace BepInEx.Logging
 {
     public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
-    public class LogEventArgs : EventArgs
-    {
-        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
-        {
-            Data = data;
-            Level = level;
-            Source = source;
-        }
-
-        public object Data { get; }
-        public LogLevel Level { get; }
-        public ManualLogSource Source { get; }
-
-        public override string ToString() => $"[{Level,-7}: {Source.SourceName}] {Data}";
-    }
-
-    /// <summary>Prints each line as "[Level: Source] message" and raises LogEvent.</summary>
+    /// <summary>Prints each line as "[Level: Source] message".</summary>
     public class ManualLogSource
     {
         public ManualLogSource(string sourceName) { SourceName = sourceName; }
 
         public string SourceName { get; }
 
-        public event EventHandler<LogEventArgs> LogEvent;
-
-        public void Log(LogLevel level, object data)
-        {
-            LogEventArgs args = new LogEventArgs(data, level, this);
-            Console.WriteLine(args);
-            LogEvent?.Invoke(this, args);
-        }
+        public void Log(LogLevel level, object data) => Console.WriteLine($"[{level,-7}: {SourceName}] {data}");
 
         public void LogInfo(object data) => Log(LogLevel.Info, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);

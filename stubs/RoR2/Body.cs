@@ -121,9 +121,7 @@ namespace RoR2
     public class SkillLocator : MonoBehaviour
     {
         public GenericSkill primary;
-        public GenericSkill secondary;
         public GenericSkill utility;
-        public GenericSkill special;
     }
 
     public class GenericSkill : MonoBehaviour

@@ -62,7 +62,6 @@ namespace RoR2
     public class LocalUser
     {
         public EventSystem eventSystem;
-        public NetworkUser currentNetworkUser;
     }
 
     public static class LocalUserManager
@@ -87,15 +86,7 @@ namespace RoR2
     {
         public static event Action<Run> onRunDestroyGlobal;
 
-        public static Run instance { get; private set; }
-
-        private void Awake() => instance = this;
-
-        private void OnDestroy()
-        {
-            if (instance == this) instance = null;
-            onRunDestroyGlobal?.Invoke(this);
-        }
+        private void OnDestroy() => onRunDestroyGlobal?.Invoke(this);
     }
 
     public struct LayerIndex

@@ -93,7 +93,6 @@ namespace RoR2
     {
         public struct AimAngles
         {
-            public float pitch;
             public float yaw;
         }
 
@@ -107,7 +106,6 @@ namespace RoR2
             Vector3 aim = inputBank.aimDirection;
             float aimYaw = Mathf.Atan2(aim.x, aim.z) * Mathf.Rad2Deg;
             currentLocalAngles.yaw = Mathf.DeltaAngle(directionComponent.yaw, aimYaw);
-            currentLocalAngles.pitch = -Mathf.Atan2(aim.y, new Vector3(aim.x, 0f, aim.z).magnitude) * Mathf.Rad2Deg;
         }
     }
 

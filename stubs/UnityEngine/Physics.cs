@@ -39,8 +39,6 @@ namespace UnityEngine
     public struct RaycastHit
     {
         public float distance;
-        public Vector3 point;
-        public Collider collider;
     }
 
     public static class Physics
@@ -75,7 +73,7 @@ namespace UnityEngine
                 }
                 if (miss || (hit && enter >= hitInfo.distance)) continue;
                 hit = true;
-                hitInfo = new RaycastHit { distance = enter, point = origin + dir * enter, collider = box };
+                hitInfo = new RaycastHit { distance = enter };
             }
             return hit;
         }
@@ -90,8 +88,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.value;
 
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? names[layer] ?? "" : "";
-
-        public static int NameToLayer(string name) => System.Array.IndexOf(names, name);
     }
 
     public enum KeyCode
@@ -129,7 +125,6 @@ namespace UnityEngine
         public void AddLayer(string name) => layers.Add(new Layer { name = name });
         public int GetLayerIndex(string name) => layers.FindIndex(l => l.name == name);
         public float GetLayerWeight(int layer) => layers[layer].weight;
-        public void SetLayerWeight(int layer, float weight) => layers[layer].weight = weight;
         public void Play(string stateName, int layer) => layers[layer].playing = ClipLength;
         public bool IsInTransition(int layer) => layers[layer].playing > ClipLength - BlendTime;
         public int GetCurrentAnimatorClipInfoCount(int layer) => layers[layer].playing > 0f ? 1 : 0;
