@@ -46,7 +46,7 @@ namespace Example
 
         private static float Number(string word) => float.Parse(word, CultureInfo.InvariantCulture);
 
-        private static bool On(string word) => word == "on" ? true : word == "off" ? false : throw new ArgumentException("on or off");
+        private static bool Switch(string word) => word == "on" ? true : word == "off" ? false : throw new ArgumentException("on or off");
 
         private static void Run(GameHost host, string[] words, bool emotes)
         {
@@ -63,16 +63,16 @@ namespace Example
                     host.Rig.pitch = Number(words[2]);
                     break;
                 case "sprint":
-                    host.Player.sprintHeld = On(words[1]);
+                    host.Player.sprintHeld = Switch(words[1]);
                     break;
                 case "move":
-                    host.Player.moveHeld = On(words[1]);
+                    host.Player.moveHeld = Switch(words[1]);
                     break;
                 case "pause":
-                    PauseManager.isPaused = On(words[1]);
+                    PauseManager.isPaused = Switch(words[1]);
                     break;
                 case "type":
-                    if (On(words[1]))
+                    if (Switch(words[1]))
                     {
                         host.EventSystem.SetSelectedGameObject(host.TextField.gameObject);
                         host.TextField.ActivateInputField();
