@@ -157,7 +157,7 @@ namespace Example
                 Model.GetComponent<Animator>().Update(FrameTime);
                 // Running bobs the head up and down.
                 headBob = Player.moveHeld ? 0.03f * Mathf.Sin(Time.time * 12f) : 0f;
-                Find("head").localPosition = new Vector3(0f, 0.1f + headBob, 0f);
+                Model.GetComponent<ChildLocator>().FindChild("Head").localPosition = new Vector3(0f, 0.1f + headBob, 0f);
                 Model.GetComponent<AimAnimator>().Update();
             }
 

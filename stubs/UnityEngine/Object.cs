@@ -74,7 +74,10 @@ namespace UnityEngine
             return component;
         }
 
-        public T GetComponent<T>() => components.Where(c => c).OfType<T>().FirstOrDefault();
+        public T GetComponent<T>() => Live<T>().FirstOrDefault();
+
+        /// <summary>The components of type T that are not destroyed.</summary>
+        internal IEnumerable<T> Live<T>() => components.Where(c => c).OfType<T>();
 
         internal override void OnDestroyed()
         {
@@ -92,7 +95,7 @@ namespace UnityEngine
         public override string name { get => gameObject.name; set => gameObject.name = value; }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T[] GetComponents<T>() => gameObject.components.Where(c => c).OfType<T>().ToArray();
+        public T[] GetComponents<T>() => gameObject.Live<T>().ToArray();
 
         public bool TryGetComponent<T>(out T component)
         {
@@ -118,7 +121,7 @@ namespace UnityEngine
         private static void Collect<T>(Transform node, bool includeInactive, List<T> result)
         {
             if (!includeInactive && !node.gameObject.activeSelf) return;
-            result.AddRange(node.gameObject.components.Where(c => c).OfType<T>());
+            result.AddRange(node.gameObject.Live<T>());
             foreach (Transform child in node.children) Collect(child, includeInactive, result);
         }
 
