@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Reflection;
+using BepInEx;
+using BepInEx.Bootstrap;
 using BetterFirstPerson;
 using EmotesAPI;
 using Example;
@@ -132,11 +135,27 @@ namespace Tests
         }
 
         [Fact]
-        public void WithoutTheEmotesModTheHostRefusesEmotes()
+        public void WithoutTheEmotesModRegisteredAClipIsNoEmote()
         {
-            string output = Host.RunExample(Host.TempFolder(), "key O\nframes 10\nemote dance\nframes 5\nstate\nquit\n");
-            Assert.Contains("? the emotes mod is not loaded", output);
-            Assert.Contains("first person: on", output);
+            GameHost host = Host.FirstPerson();
+            // The plug-in looks for the emotes mod once per load: this plays a load without it.
+            const string guid = "com.weliveinasociety.CustomEmotesAPI";
+            FieldInfo looked = typeof(EmotesSupport).GetField("looked", BindingFlags.NonPublic | BindingFlags.Static);
+            PluginInfo emotes = Chainloader.PluginInfos[guid];
+            Chainloader.PluginInfos.Remove(guid);
+            looked.SetValue(null, false);
+            typeof(EmotesSupport).GetField("localMapper", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            try
+            {
+                CustomEmotesAPI.localMapper.currentClipName = "dance";
+                host.Frames(5);
+                Assert.NotNull(FirstPersonController.Session);
+            }
+            finally
+            {
+                Chainloader.PluginInfos[guid] = emotes;
+                looked.SetValue(null, false);
+            }
         }
     }
 }

@@ -59,7 +59,8 @@ namespace Tests
             Quaternion animated = Quaternion.Euler(0f, 0f, 30f);
             arm.localRotation = animated;
             host.Frame();
-            Assert.Equal(20f, Quaternion.Angle(animated, arm.localRotation), 1);
+            Quaternion lowered = Quaternion.AngleAxis(20f, Vector3.right) * arm.parent.rotation * animated;
+            Assert.Equal(lowered, arm.parent.rotation * arm.localRotation);
 
             Settings.WeaponSway.Value = 2f;
             float most = 0f;

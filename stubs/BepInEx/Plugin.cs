@@ -29,7 +29,7 @@ namespace BepInEx
     public class BepInDependency : Attribute
     {
         [Flags]
-        public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        public enum DependencyFlags { HardDependency = 1 }
 
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
         {

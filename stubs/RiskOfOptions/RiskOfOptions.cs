@@ -1,6 +1,5 @@
 // Working replacement for the settings-menu mod (RiskOfOptions): the mod's description, icon and
 // options in the order added; each option reads and writes its config entry.
-using System;
 using System.Collections.Generic;
 using System.Globalization;
 using BepInEx.Configuration;
@@ -62,8 +61,6 @@ namespace RiskOfOptions.Options
     public class ChoiceOption : BaseOption
     {
         public ChoiceOption(ConfigEntryBase entry) : base(entry) { }
-
-        public string[] Choices => Enum.GetNames(Entry.SettingType);
     }
 
     public class StringInputFieldOption : BaseOption

@@ -73,12 +73,6 @@ namespace UnityEngine
 
         public static Quaternion Inverse(Quaternion q) => new Quaternion(-q.x, -q.y, -q.z, q.w);
 
-        public static float Angle(Quaternion a, Quaternion b)
-        {
-            float dot = Math.Min(Math.Abs(a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w), 1f);
-            return (float)(2.0 * Math.Acos(dot)) * Mathf.Rad2Deg;
-        }
-
         public Vector3 eulerAngles
         {
             get
@@ -157,26 +151,18 @@ namespace UnityEngine
             return delta;
         }
 
-        // A critically damped spring toward the target, limited to maxSpeed.
+        // Eases toward the target as a critically damped spring that closes most of the gap within
+        // smoothTime. The gap (limited to maxSpeed * smoothTime) moves exactly as such a spring does:
+        // gap(t) = (gap + (velocity + rate * gap) * t) * e^(-rate * t), and the velocity is its derivative.
         public static float SmoothDamp(float current, float target, ref float currentVelocity, float smoothTime, float maxSpeed, float deltaTime)
         {
-            smoothTime = Math.Max(0.0001f, smoothTime);
-            float omega = 2f / smoothTime;
-            float x = omega * deltaTime;
-            float exp = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
-            float maxChange = maxSpeed * smoothTime;
-            float change = Clamp(current - target, -maxChange, maxChange);
-            float goal = current - change;
-            float temp = (currentVelocity + omega * change) * deltaTime;
-            currentVelocity = (currentVelocity - omega * temp) * exp;
-            float result = goal + (change + temp) * exp;
-            // No overshoot past the target.
-            if (target - current > 0f == result > target)
-            {
-                result = target;
-                currentVelocity = (result - target) / deltaTime;
-            }
-            return result;
+            float rate = 2f / Math.Max(0.0001f, smoothTime);
+            float limit = maxSpeed * smoothTime;
+            float gap = Clamp(current - target, -limit, limit);
+            float carry = currentVelocity + rate * gap;
+            float decay = (float)Math.Exp(-rate * deltaTime);
+            currentVelocity = (currentVelocity - rate * carry * deltaTime) * decay;
+            return target + (gap + carry * deltaTime) * decay;
         }
     }
 

@@ -1,5 +1,6 @@
 // Stand-in for the engine's (UnityEngine) colliders and ray casts, layers, key codes, the animator
-// and particle systems.
+// and particle systems, and for its UI focus: the event system's selection, the UI input field and
+// TextMeshPro's input field.
 using System.Collections.Generic;
 using System.Linq;
 
@@ -102,7 +103,7 @@ namespace UnityEngine
         Mouse0, Mouse1, Mouse2, Mouse3, Mouse4,
     }
 
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms }
 
     /// <summary>Layers by name with a weight; a state played on a layer lasts one second (every clip of
     /// the stand-in does), with a blend in over its first tenth.</summary>
@@ -136,7 +137,7 @@ namespace UnityEngine
         }
     }
 
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
 
     public class ParticleSystem : Component
     {
@@ -180,12 +181,11 @@ namespace UnityEngine.UI
 
 namespace TMPro
 {
-    // Stand-in for TextMeshPro's input field.
     public class TMP_InputField : UnityEngine.MonoBehaviour
     {
         public bool isFocused { get; private set; }
 
         public void ActivateInputField() => isFocused = true;
-        public void DeactivateInputField(bool clearSelection = false) => isFocused = false;
+        public void DeactivateInputField() => isFocused = false;
     }
 }
