@@ -1809,7 +1809,7 @@ namespace BetterFirstPerson
                 Vector3 rim = new Vector3(rimTolerance, rimTolerance, rimTolerance);
                 // The local box is kept only if it lies within the renderer bounds, with 5 cm
                 // slack on each side; otherwise the axis-aligned renderer bounds are used.
-                if (Vector3.Max(bounds.min, min - rim) == bounds.min && Vector3.Min(bounds.max, max + rim) == bounds.max)
+                if (Vector3.Min(bounds.min, min + rim) == bounds.min && Vector3.Max(bounds.max, max - rim) == bounds.max)
                 {
                     // The rotated local box lies within the renderer bounds and is the tighter fit.
                     return true;

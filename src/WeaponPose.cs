@@ -174,11 +174,12 @@ namespace BetterFirstPerson
             Quaternion rotation = Quaternion.AngleAxis(lag, Vector3.up) *
                                   Quaternion.AngleAxis(degrees, Quaternion.Euler(0f, yaw, 0f) * Vector3.right);
 
-            foreach (Part part in parts)
+            // What is held is settled before anything moves, since the hands move with the arms.
+            List<Part> turned = parts.FindAll(part => part.IsArm || IsHeld(part));
+            foreach (Part part in turned)
             {
                 Transform t = part.Transform;
                 if (!t) continue;
-                if (!part.IsArm && !IsHeld(part)) continue;
 
                 // The base is stored right before the move, so TakeBack can restore the game's
                 // pose.

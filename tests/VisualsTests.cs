@@ -78,10 +78,39 @@ namespace Tests
                 Assert.Equal(0, gun.gameObject.layer);
                 // The body is never faded by boxes.
                 Assert.Equal(0, Renderer(host, "BodyMesh").gameObject.layer);
+
+                // A skinned gun is measured by its own box when that lies within the renderer's looser bounds.
+                host.PressKey(KeyCode.O);
+                host.Frame();
+                Transform gunBone = host.Find("gun");
+                LooseBounds skin = gunBone.gameObject.AddComponent<LooseBounds>();
+                skin.sharedMesh = new Mesh { name = "GunSkin" };
+                skin.rootBone = gunBone;
+                skin.localBounds = new Bounds(new Vector3(0f, 0f, 0.35f), new Vector3(0.3f, 0.25f, 0.7f));
+                skin.sharedMaterials = new[] { SampleSurvivor.Dither("matGunSkin") };
+                RoR2.CharacterModel model = host.Model.GetComponent<RoR2.CharacterModel>();
+                model.baseRendererInfos = model.baseRendererInfos.Append(new RoR2.CharacterModel.RendererInfo { renderer = skin }).ToArray();
+                host.PressKey(KeyCode.O);
+                Look(host, 0f);
+                Assert.Equal(1f, GameHost.Fade(skin));
             }
             finally
             {
                 mode.SetValue(null, rendered);
+            }
+        }
+
+        // A skinned renderer whose bounds reach 15 cm past its local box on each side
+        private sealed class LooseBounds : SkinnedMeshRenderer
+        {
+            public override Bounds bounds
+            {
+                get
+                {
+                    Bounds loose = base.bounds;
+                    loose.Expand(0.3f);
+                    return loose;
+                }
             }
         }
 

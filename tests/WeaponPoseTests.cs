@@ -48,6 +48,11 @@ namespace Tests
             host.Frame();
             Assert.Equal(new Vector3(0f, -1f, -1f), gun.localPosition);
             Assert.Equal(20f, host.ArmAngles().x, 1);
+
+            // A gun held out at the hands is held by where the game put the hands, not the lowered ones.
+            gun.localPosition = new Vector3(0f, 0.05f, 0.6f);
+            host.Frame();
+            Assert.NotEqual(new Vector3(0f, 0.05f, 0.6f), gun.localPosition);
         }
 
         [Fact]
