@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
-using UnityEngine;
 
 namespace BetterFirstPerson
 {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using System.Text;
-using BepInEx.Logging;
 using RoR2;
 using Unity.Collections;
 using UnityEngine;

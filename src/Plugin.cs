@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Logging;
 using RiskOfOptions;
 using System;
-using System.IO;
 using System.Reflection;
 using UnityEngine;
 

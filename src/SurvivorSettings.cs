@@ -1,8 +1,4 @@
 using BepInEx.Configuration;
-using RiskOfOptions;
-using RiskOfOptions.Options;
-using RiskOfOptions.OptionConfigs;
-using RoR2;
 
 namespace BetterFirstPerson
 {
