@@ -7,7 +7,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using UICamera = UnityEngine.Camera;
 
 namespace BetterFirstPerson
 {
@@ -29,7 +28,7 @@ namespace BetterFirstPerson
             On.RoR2.CharacterModel.UpdateMaterials += UpdateMaterials;
             On.RoR2.CharacterModel.UpdateOverlays += UpdateOverlays;
             On.RoR2.GenericSkill.OnExecute += SkillExecuted;
-            UICamera.onPreCull += PreCull;
+            Camera.onPreCull += PreCull;
             Run.onRunDestroyGlobal += (run) => EndSession();
             Application.quitting += FirstPersonVisuals.OnQuit;
         }
@@ -291,7 +290,7 @@ namespace BetterFirstPerson
             }
         }
 
-        private static void PreCull(UICamera camera)
+        private static void PreCull(Camera camera)
         {
             FirstPersonSession session = Session;
 
@@ -372,15 +371,15 @@ namespace BetterFirstPerson
                 return;
             }
 
-            Vector3 wanted = bank.aimDirection;
-            wanted.y = 0f;
+            Vector3 facing = bank.aimDirection;
+            facing.y = 0f;
 
-            if (wanted.sqrMagnitude < 0.0001f)
+            if (facing.sqrMagnitude < 0.0001f)
             {
                 return;
             }
 
-            direction.moveVector = wanted.normalized;
+            direction.moveVector = facing.normalized;
             // Records the physics time of the last steer, which SnapBodyYaw uses to tell whether
             // steering is still live.
             lastSteerTime = Time.fixedTime;

@@ -209,10 +209,10 @@ namespace BetterFirstPerson
                     if (!used.Add(label)) label = label + " " + body.name;
                     used.Add(label);
 
-                    float defaultLowering;
+                    float lowering;
                     // Bodies without an entry keep 0, since TryGetValue sets the out value to the
                     // default on a miss.
-                    Settings.defaultLowering.TryGetValue(body.name, out defaultLowering);
+                    defaultLowering.TryGetValue(body.name, out lowering);
 
                     SurvivorSettings settings = new SurvivorSettings
                     {
@@ -222,7 +222,7 @@ namespace BetterFirstPerson
 
                     // The keys are made from the label, so renaming the label in code moves a
                     // survivor's setting to a new key and its saved value stays behind.
-                    settings.WeaponLowering = config.Bind(SurvivorSection, label + " Weapon Lowering", defaultLowering,
+                    settings.WeaponLowering = config.Bind(SurvivorSection, label + " Weapon Lowering", lowering,
                         new ConfigDescription("Turns " + label + "'s arms and the weapon in them down around the shoulders, " +
                                               "in degrees, so the weapon takes less of the screen. Can be changed while playing",
                                               new AcceptableValueRange<float>(0f, 45f)));
