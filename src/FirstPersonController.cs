@@ -46,7 +46,7 @@ namespace BetterFirstPerson
 
             // Only the first local user drives first person, so split-screen players other than
             // the first are left alone.
-            if (localUser == null || (object)localUser != (object)LocalUserManager.GetFirstLocalUser())
+            if (localUser == null || localUser != LocalUserManager.GetFirstLocalUser())
             {
                 return;
             }

@@ -333,21 +333,19 @@ namespace BetterFirstPerson
 
             // The offset follows the view's yaw only, so looking up or down does not shift the eye
             // up or down.
-            Vector3 viewCenter = Steady(head, yaw, radius) + forward * forwardDistance + Vector3.up * lift;
-
-            Vector3 eye = viewCenter;
+            Vector3 eye = Steady(head, yaw, radius) + forward * forwardDistance + Vector3.up * lift;
             Vector3 delta = eye - head;
-            float delta_length = delta.magnitude;
+            float deltaLength = delta.magnitude;
 
-            if (delta_length > 0.0001f)
+            if (deltaLength > 0.0001f)
             {
                 // The ray reaches past the eye by the near clip plus a margin, so the near plane
                 // also stays in front of the wall.
                 float near = Camera.nearClipPlane + WallClearance;
-                Vector3 direction = delta / delta_length;
+                Vector3 direction = delta / deltaLength;
 
                 // Triggers are ignored: only solid world geometry stops the camera.
-                if (Physics.Raycast(head, direction, out RaycastHit hit, delta_length + near, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(head, direction, out RaycastHit hit, deltaLength + near, LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                 {
                     // Pulled back toward the head, in front of the wall.
                     eye = head + direction * Mathf.Max(0f, hit.distance - near);
