@@ -719,12 +719,12 @@ namespace BetterFirstPerson
             {
                 // A full body animation that starts shortly after a skill other than the primary hides
                 // the model; one that keeps playing keeps its earlier decision.
-                bool sameFrame = lastSkill != null && Time.time - lastSkillTime < SkillAnimationDelay;
-                bool ownView = sameFrame && IsPrimary(lastSkill);
+                bool afterSkill = lastSkill != null && Time.time - lastSkillTime < SkillAnimationDelay;
+                bool fromPrimary = afterSkill && IsPrimary(lastSkill);
                 // A new start hides unless it came from the primary skill; while already playing,
                 // a later non-primary skill can turn the hide on but a primary skill never turns
                 // it off.
-                bool hide = fullBodyPlaying ? (skillHide || (sameFrame && !ownView)) : !ownView;
+                bool hide = fullBodyPlaying ? (skillHide || (afterSkill && !fromPrimary)) : !fromPrimary;
                 if (hide && !skillHide)
                 {
                     skillHides++;
@@ -907,18 +907,18 @@ namespace BetterFirstPerson
             {
                 RestoreGroup(group);
             }
-            foreach (FadeRenderer rr in followers)
+            foreach (FadeRenderer fr in followers)
             {
-                if (rr.applied && rr.renderer != null)
+                if (fr.applied && fr.renderer != null)
                 {
-                    Restore(rr);
+                    Restore(fr);
                 }
             }
-            foreach (FadeRenderer rr in headgear)
+            foreach (FadeRenderer fr in headgear)
             {
-                if (rr.applied && rr.renderer != null)
+                if (fr.applied && fr.renderer != null)
                 {
-                    Restore(rr);
+                    Restore(fr);
                 }
             }
             if (bodyGroup != null) RestoreGroup(bodyGroup);
@@ -1632,10 +1632,10 @@ namespace BetterFirstPerson
             // One group with nonzero rendered coverage is enough to trust rendering for the rest
             // of the session.
             bool verified = bodyGroup != null && bodyGroup.measured && bodyGroup.coverage > 0f;
-            float openness = 0f;
+            float boxCoverage = 0f;
             foreach (FadeGroup group in weaponGroups)
             {
-                openness = Mathf.Max(openness, group.boxCoverage);
+                boxCoverage = Mathf.Max(boxCoverage, group.boxCoverage);
                 verified |= group.measured && group.coverage > 0f;
             }
             foreach (FadeGroup group in items)
@@ -1651,7 +1651,7 @@ namespace BetterFirstPerson
             }
 
             // Only frames where something was really on screen count against it.
-            if (openness < 0.05f)
+            if (boxCoverage < 0.05f)
             {
                 return;
             }

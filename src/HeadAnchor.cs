@@ -5,8 +5,8 @@ using UnityEngine;
 namespace BetterFirstPerson
 {
     /// <summary>
-    /// Something to behead: a transform close to wherever the skull actually is, the position of its eyes
-    /// and the size of the sphere to remove around it. Eyes is an empty array, not null, when there are none.
+    /// The head to look out of: a transform close to wherever the skull actually is, the position of its eyes
+    /// and the size of the sphere around it. Eyes is an empty array, not null, when there are none.
     /// </summary>
     internal sealed class HeadAnchor
     {
