@@ -1568,9 +1568,8 @@ namespace BetterFirstPerson
                     return;
                 }
                 NativeArray<uint> data = request.GetData<uint>();
-                int width = TextureWidth;
                 int height = pending.height;
-                if (data.Length < width * height)
+                if (data.Length < TextureWidth * height)
                 {
                     return;
                 }
@@ -1586,7 +1585,7 @@ namespace BetterFirstPerson
                         // TextureWidth (512); a tile's row starts at y * 512 + tile * 64. Any
                         // nonzero value counts as covered, because the target was cleared to
                         // transparent black.
-                        int index = y * width + tile * TileWidth;
+                        int index = y * TextureWidth + tile * TileWidth;
                         int end = index + TileWidth;
                         for (; index < end; index++)
                         {

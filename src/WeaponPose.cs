@@ -208,7 +208,7 @@ namespace BetterFirstPerson
         // turn. Worked out once per frame
         float SwayLag(float yaw, float strength)
         {
-            float time = Time.deltaTime;
+            float deltaTime = Time.deltaTime;
             if (!swayValid)
             {
                 swayLastYaw = yaw;
@@ -221,19 +221,19 @@ namespace BetterFirstPerson
 
             // A paused frame with zero delta time keeps the current lag and avoids dividing by
             // zero.
-            if (time <= 0f || swayFrame == Time.frameCount) return swayLag;
+            if (deltaTime <= 0f || swayFrame == Time.frameCount) return swayLag;
             swayFrame = Time.frameCount;
 
             // DeltaAngle wraps the turn into -180 to 180 degrees, so crossing 0 and 360 does not
             // count as a full turn.
-            float yawVelocity = Mathf.DeltaAngle(swayLastYaw, yaw) / time;
+            float yawVelocity = Mathf.DeltaAngle(swayLastYaw, yaw) / deltaTime;
             swayLastYaw = yaw;
 
             float limit = SwayMaxDegrees * Mathf.Max(0f, strength);
             // tanh keeps the target inside plus or minus the limit at any turn speed, and the
             // minus sign makes the arms trail against the direction of the turn.
             float target = limit > 0.01f ? -limit * (float)Math.Tanh(yawVelocity * SwayResponse / limit) : 0f;
-            swayLag = Mathf.SmoothDamp(swayLag, target, ref swayVelocity, SwaySmoothTime, float.PositiveInfinity, time);
+            swayLag = Mathf.SmoothDamp(swayLag, target, ref swayVelocity, SwaySmoothTime, float.PositiveInfinity, deltaTime);
             return swayLag;
         }
 
